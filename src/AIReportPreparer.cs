@@ -9,6 +9,22 @@ using System.Web.Script.Serialization;
 namespace RalnoVio
 {
     /// <summary>
+    /// The report as it is sent, with what was left out of it.
+    /// </summary>
+    internal sealed class AIPreparedReport
+    {
+        /// <summary> The prepared JSON that is sent to the model. </summary>
+        public string Json;
+        public int Rows;
+        public int TotalColumns;
+        public int SentColumns;
+        /// <summary> Titles of the confidential columns left out. </summary>
+        public List<string> ExcludedColumns = new List<string>();
+        /// <summary> Titles of the columns left out because no row has a value in them. </summary>
+        public List<string> EmptyColumns = new List<string>();
+    }
+
+    /// <summary>
     /// آمادهٔ گزارش برای ارسال به مدل
     /// </summary>
     /// <remarks>
