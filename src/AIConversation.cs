@@ -109,7 +109,7 @@ namespace RalnoVio
             return new Dictionary<string, object> { { "role", role }, { "content", content } };
         }
 
-        internal static JavaScriptSerializer NewSerializer()
+        private static JavaScriptSerializer NewSerializer()
         {
             // Large enough for the whole conversation with a report at its limit.
             return new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
